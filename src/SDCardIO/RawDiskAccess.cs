@@ -31,7 +31,7 @@ namespace SDCardIO
                     // The last Win32 error is read here, before any other call can change it, both
                     // for the message and for the HRESULT.
                     string suffix = SystemErrorCodes.ToString(Marshal.GetLastWin32Error());
-                    throw new IOException($"Unable to get disk length ({suffix}).", Marshal.GetHRForLastWin32Error());
+                    throw new IOException($"Unable to get disk length ({suffix}).", NativeMethods.GetHRForLastWin32Error());
                 }
 
                 return QueryLengthInfo(handle);
@@ -49,7 +49,7 @@ namespace SDCardIO
             if (!NativeMethods.DeviceIoControl(handle, EIOControlCode.IOCTL_DISK_GET_LENGTH_INFO, IntPtr.Zero, 0, ref size, 8, ref bytesReturned, IntPtr.Zero))
             {
                 string suffix = SystemErrorCodes.ToString(Marshal.GetLastWin32Error());
-                throw new IOException($"Unable to get disk length ({suffix}).", Marshal.GetHRForLastWin32Error());
+                throw new IOException($"Unable to get disk length ({suffix}).", NativeMethods.GetHRForLastWin32Error());
             }
 
             return size;
@@ -69,7 +69,7 @@ namespace SDCardIO
                 if (handle.IsInvalid)
                 {
                     string suffix = SystemErrorCodes.ToString(Marshal.GetLastWin32Error());
-                    throw new IOException($"Unable to open disk ({suffix}).", Marshal.GetHRForLastWin32Error());
+                    throw new IOException($"Unable to open disk ({suffix}).", NativeMethods.GetHRForLastWin32Error());
                 }
 
                 // The check returns no data. This 8-byte slot only fills the output parameter and
@@ -80,7 +80,7 @@ namespace SDCardIO
                 if (!NativeMethods.DeviceIoControl(handle, EIOControlCode.StorageCheckVerify2, IntPtr.Zero, 0, ref _, 8, ref bytesReturned, IntPtr.Zero))
                 {
                     string suffix = SystemErrorCodes.ToString(Marshal.GetLastWin32Error());
-                    throw new IOException($"Unable to verify disk ({suffix}).", Marshal.GetHRForLastWin32Error());
+                    throw new IOException($"Unable to verify disk ({suffix}).", NativeMethods.GetHRForLastWin32Error());
                 }
             }
         }
@@ -94,7 +94,7 @@ namespace SDCardIO
             try
             {
                 // The condition limits the query to removable media, so fixed disks never appear.
-                using (var searcher = new ManagementObjectSearcher(@"Select * From Win32_DiskDrive", @"Win32_DiskDrive.MediaType = 'Removable Media'"))
+                using (var searcher = new ManagementObjectSearcher(@"Select * From Win32_DiskDrive Where MediaType = 'Removable Media'"))
                 {
                     foreach (ManagementObject disk in searcher.Get())
                     {
@@ -129,7 +129,7 @@ namespace SDCardIO
                         if (volumes.Count < 1)
                         {
                             string volume = null;
-                            using (var volumeSearcher = new ManagementObjectSearcher(@"Select * from Win32_Volume", "DriveType=2"))
+                            using (var volumeSearcher = new ManagementObjectSearcher(@"Select * from Win32_Volume Where DriveType=2"))
                                 foreach (ManagementObject removableDisk in volumeSearcher.Get())
                                 {
                                     var driveLetter = (string)removableDisk["DriveLetter"];
@@ -169,7 +169,7 @@ namespace SDCardIO
                 ECreationDisposition.OpenExisting, EFileAttributes.Device, IntPtr.Zero);
             if (handle.IsInvalid)
             {
-                var exception = new IOException("Unable to open disk.", Marshal.GetHRForLastWin32Error());
+                var exception = new IOException("Unable to open disk.", NativeMethods.GetHRForLastWin32Error());
                 throw new ImageException(ImageErrorCode.DiskOpen, "Unable to open disk.", exception);
             }
 
@@ -185,7 +185,7 @@ namespace SDCardIO
                 ECreationDisposition.OpenExisting, EFileAttributes.Normal, IntPtr.Zero);
             if (handle.IsInvalid)
             {
-                var exception = new IOException("Unable to mount volume.", Marshal.GetHRForLastWin32Error());
+                var exception = new IOException("Unable to mount volume.", NativeMethods.GetHRForLastWin32Error());
                 throw new ImageException(ImageErrorCode.VolumeOpen, "Unable to mount volume.", exception);
             }
 
@@ -205,7 +205,7 @@ namespace SDCardIO
             if (!lockVolumeResult)
             {
                 var suffix = SystemErrorCodes.ToString(Marshal.GetLastWin32Error());
-                throw new IOException($"Unable to lock volume ({suffix}).", Marshal.GetHRForLastWin32Error());
+                throw new IOException($"Unable to lock volume ({suffix}).", NativeMethods.GetHRForLastWin32Error());
             }
         }
 
@@ -222,7 +222,7 @@ namespace SDCardIO
             if (!dismountResult)
             {
                 var suffix = SystemErrorCodes.ToString(Marshal.GetLastWin32Error());
-                throw new IOException($"Unable to dismount volume ({suffix}).", Marshal.GetHRForLastWin32Error());
+                throw new IOException($"Unable to dismount volume ({suffix}).", NativeMethods.GetHRForLastWin32Error());
             }
         }
 
@@ -245,7 +245,7 @@ namespace SDCardIO
             if (!unlockVolumeResult)
             {
                 var suffix = SystemErrorCodes.ToString(Marshal.GetLastWin32Error());
-                throw new IOException($"Unable to unlock volume ({suffix}).", Marshal.GetHRForLastWin32Error());
+                throw new IOException($"Unable to unlock volume ({suffix}).", NativeMethods.GetHRForLastWin32Error());
             }
         }
 
@@ -280,7 +280,7 @@ namespace SDCardIO
             {
                 if (!NativeMethods.WriteFile(handle, buffer, count, out var bytesWritten, IntPtr.Zero))
                 {
-                    SetLastException(new IOException("Write failed", Marshal.GetHRForLastWin32Error()));
+                    SetLastException(new IOException("Write failed", NativeMethods.GetHRForLastWin32Error()));
                 }
 
                 if (bytesWritten != count)
@@ -303,7 +303,7 @@ namespace SDCardIO
             if (!NativeMethods.ReadFile(handle, buffer, count, out var bytesRead, IntPtr.Zero))
             {
                 string suffix = SystemErrorCodes.ToString(Marshal.GetLastWin32Error());
-                throw new IOException($"Read failed ({suffix}).", Marshal.GetHRForLastWin32Error());
+                throw new IOException($"Read failed ({suffix}).", NativeMethods.GetHRForLastWin32Error());
             }
             return bytesRead;
         }

@@ -53,5 +53,19 @@ namespace SDCardLib.Native
             out uint lpNumberOfBytesRead, IntPtr lpOverlapped);
 
         #endregion // kernel32
+
+        #region Error Methods
+
+        /// <summary>
+        /// The HRESULT of the last Win32 error, as Marshal.GetHRForLastWin32Error gives it on
+        /// Windows: 0x8007xxxx for the error code xxxx. Mono does not implement that call.
+        /// </summary>
+        internal static int GetHRForLastWin32Error()
+        {
+            int error = Marshal.GetLastWin32Error();
+            return (error & 0x80000000) == 0x80000000 ? error : (error & 0x0000FFFF) | unchecked((int)0x80070000);
+        }
+
+        #endregion // Error Methods
     }
 }
