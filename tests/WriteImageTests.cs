@@ -11,6 +11,15 @@ namespace SDCardLib.Tests
     {
         private const int CardSize = 2 * 1024 * 1024;
 
+        /// <summary>
+        /// The last progress event and the last error message that an SDCard raised.
+        /// </summary>
+        private sealed class Events
+        {
+            public ProgressChangedEventArgs LastProgress;
+            public string Error;
+        }
+
         private static byte[] Image(int length)
         {
             var bytes = new byte[length];
@@ -19,59 +28,60 @@ namespace SDCardLib.Tests
         }
 
         /// <summary>
-        /// Scans as a program does and returns the one card found, with the SDCard's last progress
-        /// event and error message recorded in the arrays given.
+        /// Scans as a program does, records the SDCard's events and returns the one card found.
         /// </summary>
-        private static SDCardDevice ScanSingleCard(SDCard sdCard, ProgressChangedEventArgs[] lastProgress, string[] error)
+        private static SDCardDevice ScanSingleCard(SDCard sdCard, Events events)
         {
-            sdCard.WriteImageProgressChanged += (sender, e) => lastProgress[0] = e;
-            sdCard.ErrorOccured += (sender, e) => error[0] = e.ErrorMessage;
+            sdCard.WriteImageProgressChanged += (sender, e) => events.LastProgress = e;
+            sdCard.ErrorOccured += (sender, e) => events.Error = e.ErrorMessage;
             sdCard.ScanForSdCards();
             return Assert.Single(sdCard.Drives);
+        }
+
+        /// <summary>
+        /// Writes the image as a file to a 2 MiB card with volume E: and returns the card's bytes.
+        /// </summary>
+        private static byte[] WriteImageFileToCard(byte[] image, Events events)
+        {
+            using (var devices = new StubDevices())
+            {
+                string disk = devices.AddDisk(1, CardSize, "E:");
+                string imagePath = Path.Combine(devices.Folder, "image.img");
+                File.WriteAllBytes(imagePath, image);
+                var sdCard = new SDCard();
+
+                sdCard.WriteImage(ScanSingleCard(sdCard, events), imagePath);
+
+                return File.ReadAllBytes(disk);
+            }
         }
 
         [Fact]
         public void WriteImageFileCopiesTheImageAndReportsAllBytes()
         {
-            using (var devices = new StubDevices())
-            {
-                string disk = devices.AddDisk(1, CardSize, "E:");
-                byte[] image = Image(1500000);
-                string imagePath = Path.Combine(devices.Folder, "image.img");
-                File.WriteAllBytes(imagePath, image);
-                var sdCard = new SDCard();
-                var progress = new ProgressChangedEventArgs[1];
-                var error = new string[1];
+            byte[] image = Image(1500000);
+            var events = new Events();
 
-                sdCard.WriteImage(ScanSingleCard(sdCard, progress, error), imagePath);
+            byte[] card = WriteImageFileToCard(image, events);
 
-                Assert.Null(error[0]);
-                Assert.Equal(image, File.ReadAllBytes(disk).Take(image.Length));
-                Assert.Equal(image.Length, progress[0].BytesTransferred);
-                Assert.Equal(100.0, progress[0].PercentageTransferred);
-            }
+            Assert.Null(events.Error);
+            Assert.Equal(image, card.Take(image.Length));
+            Assert.Equal(image.Length, events.LastProgress.BytesTransferred);
+            Assert.Equal(100.0, events.LastProgress.PercentageTransferred);
         }
 
         [Fact]
         public void WriteImageLargerThanTheCardWritesOnlyTheCardsCapacity()
         {
-            using (var devices = new StubDevices())
-            {
-                string disk = devices.AddDisk(1, CardSize, "E:");
-                byte[] image = Image(3000000);
-                string imagePath = Path.Combine(devices.Folder, "image.img");
-                File.WriteAllBytes(imagePath, image);
-                var sdCard = new SDCard();
-                var progress = new ProgressChangedEventArgs[1];
-                var error = new string[1];
+            byte[] image = Image(3000000);
+            var events = new Events();
 
-                sdCard.WriteImage(ScanSingleCard(sdCard, progress, error), imagePath);
+            byte[] card = WriteImageFileToCard(image, events);
 
-                Assert.Null(error[0]);
-                Assert.Equal(image.Take(CardSize), File.ReadAllBytes(disk));
-                Assert.Equal(CardSize, progress[0].BytesTotal);
-                Assert.Equal(CardSize, progress[0].BytesTransferred);
-            }
+            Assert.Null(events.Error);
+            Assert.Equal(image.Take(CardSize), card);
+            Assert.Equal(CardSize, events.LastProgress.BytesTotal);
+            Assert.Equal(CardSize, events.LastProgress.BytesTransferred);
         }
 
         [Fact]
@@ -82,18 +92,18 @@ namespace SDCardLib.Tests
                 string disk = devices.AddDisk(1, CardSize, "E:");
                 byte[] image = Image(1500000);
                 var sdCard = new SDCard();
-                var error = new string[1];
+                var events = new Events();
                 var done = new ManualResetEventSlim();
                 byte[] written = null;
 
-                sdCard.AsyncWriteImage(ScanSingleCard(sdCard, new ProgressChangedEventArgs[1], error), image, result =>
+                sdCard.AsyncWriteImage(ScanSingleCard(sdCard, events), image, result =>
                 {
                     written = File.ReadAllBytes(disk);
                     done.Set();
                 });
 
                 Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
-                Assert.Null(error[0]);
+                Assert.Null(events.Error);
                 Assert.Equal(image, written.Take(image.Length));
             }
         }
@@ -105,11 +115,11 @@ namespace SDCardLib.Tests
             {
                 string disk = devices.AddDisk(1, CardSize);
                 var sdCard = new SDCard();
-                var error = new string[1];
+                var events = new Events();
 
-                sdCard.WriteImage(ScanSingleCard(sdCard, new ProgressChangedEventArgs[1], error), Image(1000));
+                sdCard.WriteImage(ScanSingleCard(sdCard, events), Image(1000));
 
-                Assert.Equal("Nutzung der SDKarte ohne Laufwerksbuchstaben wird noch nicht unterstützt", error[0]);
+                Assert.Equal("Nutzung der SDKarte ohne Laufwerksbuchstaben wird noch nicht unterstützt", events.Error);
                 Assert.All(File.ReadAllBytes(disk), b => Assert.Equal(0, b));
             }
         }
@@ -120,16 +130,14 @@ namespace SDCardLib.Tests
             using (var devices = new StubDevices())
             {
                 string disk = devices.AddDisk(1, CardSize, "E:");
-                string imagePath = Path.Combine(devices.Folder, "image.img");
-                File.WriteAllBytes(imagePath, Image(1000));
                 var sdCard = new SDCard();
-                var error = new string[1];
-                SDCardDevice card = ScanSingleCard(sdCard, new ProgressChangedEventArgs[1], error);
+                var events = new Events();
+                SDCardDevice card = ScanSingleCard(sdCard, events);
                 File.Delete(disk);
 
-                sdCard.WriteImage(card, imagePath);
+                sdCard.WriteImage(card, Image(1000));
 
-                Assert.Equal("Unable to open disk.", error[0]);
+                Assert.Equal("Unable to open disk.", events.Error);
             }
         }
 
