@@ -162,21 +162,22 @@ namespace System.Management
         {
             var folder = Environment.GetEnvironmentVariable("STUB_DEVICES");
             var entries = Directory.Exists(folder) ? Directory.GetFileSystemEntries(folder).OrderBy(p => p, StringComparer.Ordinal).ToList() : new List<string>();
-            var volumes = entries.Select(p => new { Letter = Path.GetFileName(p), Disk = LinkTarget(p) })
-                .Where(v => v.Disk != null && Regex.IsMatch(v.Letter, "^[A-Za-z]:$")).ToList();
+            var links = entries.Select(p => new { Name = Path.GetFileName(p), Target = LinkTarget(p) }).ToList();
+            var volumes = links.Where(l => l.Target != null && Regex.IsMatch(l.Name, "^[A-Za-z]:$"))
+                .Select(l => new { Letter = l.Name.ToUpperInvariant(), Disk = l.Target }).ToList();
 
             switch (className.ToLowerInvariant())
             {
                 case "win32_diskdrive":
-                    return entries.Where(p => LinkTarget(p) == null)
-                        .Select(Path.GetFileName)
+                    return links.Where(l => l.Target == null)
+                        .Select(l => l.Name)
                         .Where(name => Regex.IsMatch(name, @"^PhysicalDrive\d+$"))
                         .Select(name =>
                         {
                             uint index = uint.Parse(name.Substring("PhysicalDrive".Length), CultureInfo.InvariantCulture);
                             var partitions = volumes.Where(v => v.Disk == name).Select((v, k) =>
                                 new ManagementObject("Win32_DiskPartition",
-                                    new[] { new ManagementObject("Win32_LogicalDisk", new ManagementObject[0], "DeviceID", v.Letter.ToUpperInvariant()) },
+                                    new[] { new ManagementObject("Win32_LogicalDisk", new ManagementObject[0], "DeviceID", v.Letter) },
                                     "DeviceID", $"Disk #{index}, Partition #{k}", "Index", (uint)k));
                             return new ManagementObject("Win32_DiskDrive", partitions,
                                 "Index", index, "Name", $@"\\.\PHYSICALDRIVE{index}", "DeviceID", $@"\\.\PHYSICALDRIVE{index}",
@@ -184,7 +185,7 @@ namespace System.Management
                         }).ToList();
                 case "win32_volume":
                     return volumes.Select(v => new ManagementObject("Win32_Volume", new ManagementObject[0],
-                        "DriveType", 2u, "DriveLetter", v.Letter.ToUpperInvariant(), "Name", v.Letter.ToUpperInvariant() + @"\")).ToList();
+                        "DriveType", 2u, "DriveLetter", v.Letter, "Name", v.Letter + @"\")).ToList();
                 default:
                     throw new ManagementException("Invalid class");
             }
