@@ -143,7 +143,7 @@ namespace SDCardLib
 					DoCopy (sdCardPhysicalHandle, imageFileStream, cardSize, imageSize);
 
 					// Laufwerk wieder freigeben...
-					if (sdcard.VolumeLetter.Length < 1)
+					if (sdcard.VolumeLetter.Length > 0)
 						RawDiskAccess.UnlockVolume (sdCardLogicalHandle);
 				} catch (Exception exc) {
 					// Errors do not reach the caller as exceptions. With no ErrorOccured handler
@@ -196,7 +196,7 @@ namespace SDCardLib
 				DoCopy (sdCardPhysicalHandle, imageFileBytes, cardSize, imageSize);
 
 				// Laufwerk wieder freigeben...
-				if (sdcard.VolumeLetter.Length < 1)
+				if (sdcard.VolumeLetter.Length > 0)
 					RawDiskAccess.UnlockVolume (sdCardLogicalHandle);
 			} catch (Exception exc) {
 				// Failures end up only in ErrorOccured. With no handler attached they are lost.
