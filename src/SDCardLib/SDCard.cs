@@ -219,11 +219,11 @@ namespace SDCardLib
 		/// <summary>
 		/// Kopiert das Image blockweise auf die SDCard
 		/// </summary>
-		/// <param name="fileHandle">The file handle.</param>
-		/// <param name="cardHandle">Card handle.</param>
+		/// <param name="sdCardPhysicalHandle">The handle of the physical drive of the card.</param>
+		/// <param name="imageFileStream">The image file stream.</param>
 		/// <param name="sizeCard">Size of the card.</param>
 		/// <param name="sizeFile">Size of the file.</param>
-		private void DoCopy(SafeFileHandle fileHandle, FileStream cardHandle, long sizeCard, long sizeFile)
+		private void DoCopy(SafeFileHandle sdCardPhysicalHandle, FileStream imageFileStream, long sizeCard, long sizeFile)
 		{
 			long totalWritten = 0;
 			Action<SafeFileHandle, byte[], int> fileWriteAction = RawDiskAccess.WriteBlock;
@@ -235,19 +235,19 @@ namespace SDCardLib
 
 			// Puffer 1 und Schreiboperation initialisieren
 			int bytes = (int)Math.Min (sizeFile, 512 * 1024);
-			FileStreamHelpers.ReadExactly (cardHandle, buffer1, bytes);
+			FileStreamHelpers.ReadExactly (imageFileStream, buffer1, bytes);
 
 			while (bytes != 0) {
 				// bis hier vorher wurde buffer1 mit dem gültigen Inhalt gelesen, den wir schreiben wollen
 				// nun geben wir buffer1 für die Schreiboperation frei (ohne abzuwarten, dass der Schreibvorgang
-				// auf dem fileHandle bereits das Einlesen des Blockes in den Puffer ausgeführt hat
+				// auf dem sdCardPhysicalHandle bereits das Einlesen des Blockes in den Puffer ausgeführt hat
 				if (totalWritten < sizeCard) {
 					// Wenn die Karte noch nicht voll ist, dann asynchron schreiben (Wert von writeResult für EndInvoke merken!)
 					int writeLength = (int)Math.Min (bytes, sizeCard - totalWritten);
 					// The write runs on a thread-pool thread and still reads buffer1, so buffer1
 					// must not be refilled until EndInvoke returns. writeLength never goes past
 					// the end of the card.
-					writeResult = fileWriteAction.BeginInvoke (fileHandle, buffer1, writeLength, null, null);
+					writeResult = fileWriteAction.BeginInvoke (sdCardPhysicalHandle, buffer1, writeLength, null, null);
 				}
 
 				// ab jetzt noch schreibender Zugriff auf buffer1 wegen Asynchronität des Schreibvorganges nicht möglich
@@ -261,7 +261,7 @@ namespace SDCardLib
 					// This read into buffer2 overlaps with the pending write of buffer1, and that
 					// overlap is the point of the double buffering. Reading into buffer1 here
 					// would corrupt the data being written.
-					FileStreamHelpers.ReadExactly (cardHandle, buffer2, bytes);
+					FileStreamHelpers.ReadExactly (imageFileStream, buffer2, bytes);
 				}
 				// EndInvoke rethrows any exception thrown inside WriteBlock. It must finish before
 				// the swap below hands buffer1 back for reading.
@@ -305,7 +305,7 @@ namespace SDCardLib
 			}
 		}
 
-		private void DoCopy(SafeFileHandle fileHandle, byte[] cardHandle, long sizeCard, long sizeFile)
+		private void DoCopy(SafeFileHandle sdCardPhysicalHandle, byte[] imageFileBytes, long sizeCard, long sizeFile)
 		{
 			long totalWritten = 0;
 			Action<SafeFileHandle, byte[], int> fileWriteAction = RawDiskAccess.WriteBlock;
@@ -320,19 +320,19 @@ namespace SDCardLib
 			// startindex is passed by ref so that each CopyBytes continues where the previous
 			// block ended.
 			int startindex = 0;
-			FileStreamHelpers.CopyBytes (cardHandle, buffer1, ref startindex, bytes);
+			FileStreamHelpers.CopyBytes (imageFileBytes, buffer1, ref startindex, bytes);
 
 			while (bytes != 0) {
 				// bis hier vorher wurde buffer1 mit dem gültigen Inhalt gelesen, den wir schreiben wollen
 				// nun geben wir buffer1 für die Schreiboperation frei (ohne abzuwarten, dass der Schreibvorgang
-				// auf dem fileHandle bereits das Einlesen des Blockes in den Puffer ausgeführt hat
+				// auf dem sdCardPhysicalHandle bereits das Einlesen des Blockes in den Puffer ausgeführt hat
 
 				if (totalWritten < sizeCard) {
 					// Wenn die Karte noch nicht voll ist, dann asynchron schreiben (Wert von writeResult für EndInvoke merken!)
 					int writeLength = (int)Math.Min (bytes, sizeCard - totalWritten);
 					// Same rule as the stream copy: buffer1 belongs to the pending write until
 					// EndInvoke.
-					writeResult = fileWriteAction.BeginInvoke (fileHandle, buffer1, writeLength, null, null);
+					writeResult = fileWriteAction.BeginInvoke (sdCardPhysicalHandle, buffer1, writeLength, null, null);
 				}
 
 				// ab jetzt noch schreibender Zugriff auf buffer1 wegen Asynchronität des Schreibvorganges nicht möglich
@@ -344,7 +344,7 @@ namespace SDCardLib
 				if (remainingBytes > 0) {
 					bytes = (int)Math.Min (remainingBytes, 512 * 1024);
 					// The source array is read into buffer2 while buffer1 is being written.
-					FileStreamHelpers.CopyBytes (cardHandle, buffer2, ref startindex, bytes);
+					FileStreamHelpers.CopyBytes (imageFileBytes, buffer2, ref startindex, bytes);
 				}
 
 				try {
