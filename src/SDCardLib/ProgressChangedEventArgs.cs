@@ -35,9 +35,9 @@ namespace SDCardLib
         {
             get
             {
-                // Both operands are cast to double so the division is not integer division; when
-                // _bytesTotal is zero this yields NaN or infinity rather than throwing.
-                return ((double)_bytesTransferred / (double)_bytesTotal) * 100.0;
+                // The cast to double makes this a floating-point division; when _bytesTotal is
+                // zero it yields NaN or infinity rather than throwing.
+                return ((double)_bytesTransferred / _bytesTotal) * 100.0;
             }
         }
 
