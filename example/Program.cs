@@ -8,7 +8,7 @@ namespace SDCardLib.Example
     /// </summary>
     internal static class Program
     {
-        #region Public Methods
+        #region Entry Point
 
         private static int Main(string[] args)
         {
@@ -47,6 +47,6 @@ namespace SDCardLib.Example
             return failed ? 1 : 0;
         }
 
-        #endregion // Public Methods
+        #endregion // Entry Point
     }
 }
